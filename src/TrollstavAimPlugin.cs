@@ -135,6 +135,17 @@ namespace TrollstavAim
             DontDestroyOnLoad(host);
             Indicator = host.AddComponent<AimIndicator>();
 
+            // The rings read their look only when built, so an edit of it builds them again.
+            EventHandler rebuild = delegate { Indicator.Rebuild(); };
+            CfgRingSegments.SettingChanged += rebuild;
+            CfgRingThickness.SettingChanged += rebuild;
+            CfgInnerThickness.SettingChanged += rebuild;
+            CfgHeightOffset.SettingChanged += rebuild;
+            CfgRingColor.SettingChanged += rebuild;
+            CfgDamageSegments.SettingChanged += rebuild;
+            CfgDamageThickness.SettingChanged += rebuild;
+            CfgDamageRingColor.SettingChanged += rebuild;
+
             Log.LogInfo(PluginName + " " + PluginVersion + " loaded.");
         }
 
