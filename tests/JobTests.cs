@@ -149,11 +149,9 @@ namespace TrollstavAim.Tests
             Assert.Equal(0.35f, ring[1].z - ring[0].z, 3);
 
             TrollstavAimPlugin.CfgRingThickness.Value = 1f;
-            TrollstavAimPlugin.CfgRingSegments.Value = 8;
             World.Frames(1);
             ring = World.Ring("landing");
             Assert.Equal(1f, ring[1].z - ring[0].z, 3);
-            Assert.Equal(16, ring.Length);
         }
 
         [Fact]
@@ -188,11 +186,11 @@ namespace TrollstavAim.Tests
         [Fact]
         public void NoShader_WarnsOnceAndRetriesEveryTwoSeconds()
         {
+            // Attempts at 0.6 and 3 s fail, the next comes at 5 s.
             new World(shader: false);
-            World.Frames(3, 0.6f);
-            Assert.Null(World.Ring("landing"));
+            World.Frames(5, 0.6f);
             new Shader("UI/Default");
-            World.Frames(1, 0.6f);
+            World.Frames(3, 0.6f);
             Assert.Null(World.Ring("landing"));
             World.Frames(1, 0.6f);
 

@@ -80,6 +80,8 @@ namespace TrollstavAim.Tests
             foreach (GameObject go in Resources.FindObjectsOfTypeAll<GameObject>())
                 if (go != s_plugin.gameObject && go != TrollstavAimPlugin.Indicator.gameObject) Object.Destroy(go);
             foreach (Shader s in Resources.FindObjectsOfTypeAll<Shader>()) Object.Destroy(s);
+            // A frame with no player hides the indicator, so it logs again when shown.
+            Frames(1);
             s_mark = s_out.GetStringBuilder().Length;
         }
 
