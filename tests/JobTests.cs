@@ -17,10 +17,10 @@ namespace TrollstavAim.Tests
             Assert.Equal("TrollstavAim.Indicator", TrollstavAimPlugin.Indicator.gameObject.name);
 
             BepInEx.Configuration.ConfigFile config = World.s_plugin.Config;
-            Assert.Same(TrollstavAimPlugin.CfgToggleKey, config.Bind("1. General", "ToggleKey", KeyCode.None, ""));
+            Assert.Same(TrollstavAimPlugin.CfgToggleKey, config.Bind("1. General", "ToggleKey", KeyCode.F9, ""));
             Assert.Same(TrollstavAimPlugin.CfgRingSegments, config.Bind("2. Landing ring", "Segments", 0, ""));
             Assert.Same(TrollstavAimPlugin.CfgDamageRadiusOverride, config.Bind("3. Damage ring", "RadiusOverride", 0f, ""));
-            Assert.Same(TrollstavAimPlugin.CfgReconKey, config.Bind("4. Debug", "DumpHotkey", KeyCode.None, ""));
+            Assert.Same(TrollstavAimPlugin.CfgReconKey, config.Bind("4. Debug", "DumpHotkey", KeyCode.F9, ""));
             Assert.Equal(KeyCode.F8, TrollstavAimPlugin.CfgToggleKey.Value);
             Assert.Equal(56, TrollstavAimPlugin.CfgDamageSegments.Value);
             Assert.Equal(0.07f, TrollstavAimPlugin.CfgHeightOffset.Value);

@@ -56,11 +56,12 @@ namespace BepInEx.Configuration
         // Binding a setting again gives the entry already bound.
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
+            string id = section + "/" + key;
             object entry;
-            if (!m_entries.TryGetValue(section + "/" + key, out entry))
+            if (!m_entries.TryGetValue(id, out entry))
             {
                 entry = new ConfigEntry<T>(defaultValue, configDescription.AcceptableValues);
-                m_entries[section + "/" + key] = entry;
+                m_entries[id] = entry;
             }
             return (ConfigEntry<T>)entry;
         }

@@ -273,7 +273,6 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None,
         F8,
         F9
     }
