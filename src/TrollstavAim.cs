@@ -203,6 +203,8 @@ namespace TrollstavAim
                 Line(indent + "  [" + c.GetType().FullName + "]");
                 DumpFields(c, indent + "    ", depth + 1, c.GetType());
             }
+            // Child GameObjects hang off the Transform, whose fields are not walked.
+            foreach (Transform child in go.transform) DumpGameObject(child.gameObject, indent + "  ", depth + 1);
         }
 
         // Declaring types whose members are Unity plumbing — stop walking up the hierarchy there.

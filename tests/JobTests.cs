@@ -168,7 +168,8 @@ namespace TrollstavAim.Tests
         [Fact]
         public void PrefabDump_HotkeyWritesTheStaffsFields()
         {
-            new World();
+            World world = new World();
+            new GameObject("attach").transform.parent = world.Staff.m_dropPrefab.transform;
             TrollstavAimPlugin.CfgReconPrefabs.Value = "StaffRedTroll,, Nope";
             Engine.PressKey(KeyCode.F9);
             World.Frames(1);
@@ -179,6 +180,7 @@ namespace TrollstavAim.Tests
             Assert.Contains("PREFAB: StaffRedTroll", dump);
             Assert.Contains("m_spawnRadius = 4", dump);
             Assert.Contains("m_radius = 3", dump);
+            Assert.Contains("\n  GameObject \"attach\"", dump);
             Assert.Contains("PREFAB NOT FOUND: Nope", dump);
             Assert.DoesNotContain("PREFAB NOT FOUND: \n", dump);
         }

@@ -285,8 +285,25 @@ namespace UnityEngine
         }
     }
 
-    public class Transform : Component
+    // Enumerates its children, as the engine's Transform does.
+    public class Transform : Component, IEnumerable
     {
+        private readonly List<Transform> m_children = new List<Transform>();
+        private Transform m_parent;
+
+        public Transform parent
+        {
+            get { return m_parent; }
+            set
+            {
+                if (m_parent != null) m_parent.m_children.Remove(this);
+                m_parent = value;
+                if (value != null) value.m_children.Add(this);
+            }
+        }
+
+        public IEnumerator GetEnumerator() { return m_children.GetEnumerator(); }
+
         public Vector3 position { get; set; }
         public Quaternion rotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
