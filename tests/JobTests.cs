@@ -168,8 +168,8 @@ namespace TrollstavAim.Tests
         [Fact]
         public void PrefabDump_HotkeyWritesTheStaffsFields()
         {
-            World world = new World();
-            new GameObject("attach").transform.parent = world.Staff.m_dropPrefab.transform;
+            World w = new World();
+            new GameObject("attach").transform.parent = w.Staff.m_dropPrefab.transform;
             TrollstavAimPlugin.CfgReconPrefabs.Value = "StaffRedTroll,, Nope";
             Engine.PressKey(KeyCode.F9);
             World.Frames(1);
