@@ -249,9 +249,9 @@ namespace TrollstavAim
 
             int n = m_segments;
             // The band spans m_radius minus to plus half the thickness. Radius 4 and thickness
-            // 0.35 give 3.825 and 4.175. The first value never drops below 0.02.
-            float radius = Mathf.Max(0.02f, m_radius - m_thickness * 0.5f);
-            float innerR = m_radius + m_thickness * 0.5f;
+            // 0.35 give 3.825 and 4.175. The inner edge never drops below 0.02.
+            float innerR = Mathf.Max(0.02f, m_radius - m_thickness * 0.5f);
+            float outerR = m_radius + m_thickness * 0.5f;
 
             m_buffer.Clear();
             Vector3 c = m_position;
@@ -265,16 +265,16 @@ namespace TrollstavAim
                 float sin = Mathf.Sin(angle);
                 float cos = Mathf.Cos(angle);
 
-                float outerX = c.x + sin * radius;
-                float outerZ = c.z + cos * radius;
-                float outerY = SampleGround(outerX, c.y, outerZ);
-
                 float inX = c.x + sin * innerR;
                 float inZ = c.z + cos * innerR;
                 float inY = SampleGround(inX, c.y, inZ);
 
-                m_buffer.Add(new Vector3(outerX, outerY + m_heightOffset, outerZ));
+                float outX = c.x + sin * outerR;
+                float outZ = c.z + cos * outerR;
+                float outY = SampleGround(outX, c.y, outZ);
+
                 m_buffer.Add(new Vector3(inX, inY + m_heightOffset, inZ));
+                m_buffer.Add(new Vector3(outX, outY + m_heightOffset, outZ));
             }
 
             m_mesh.SetVertices(m_buffer);
