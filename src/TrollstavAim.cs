@@ -58,11 +58,11 @@ namespace TrollstavAim
                 {
                     // Null entries are counted separately, since the lists can hold slots whose
                     // prefab did not resolve.
-                    int netNull = 0, objNull = 0;
+                    int netNull = 0, nonNetNull = 0;
                     foreach (GameObject g in scene.m_prefabs) { if (g == null) netNull++; }
-                    foreach (GameObject g in scene.m_nonNetViewPrefabs) { if (g == null) objNull++; }
+                    foreach (GameObject g in scene.m_nonNetViewPrefabs) { if (g == null) nonNetNull++; }
                     Line("--- ZNetScene prefab lists: " + scene.m_prefabs.Count + " net (" + netNull +
-                         " unresolved), " + scene.m_nonNetViewPrefabs.Count + " non-net (" + objNull + " unresolved) ---");
+                         " unresolved), " + scene.m_nonNetViewPrefabs.Count + " non-net (" + nonNetNull + " unresolved) ---");
                 }
                 Line("--- prefabs whose name matches troll/staff/summon ---");
                 List<string> hits = new List<string>();
@@ -291,9 +291,9 @@ namespace TrollstavAim
                 return;
             }
 
-            if (v is Vector3 e3) { Line(indent + name + " = " + Fmt(e3)); return; }
-            if (v is Vector2 e2) { Line(indent + name + " = " + e2.ToString("F3")); return; }
-            if (v is Quaternion eq) { Line(indent + name + " = " + eq.eulerAngles.ToString("F2")); return; }
+            if (v is Vector3 v3) { Line(indent + name + " = " + Fmt(v3)); return; }
+            if (v is Vector2 v2) { Line(indent + name + " = " + v2.ToString("F3")); return; }
+            if (v is Quaternion q) { Line(indent + name + " = " + q.eulerAngles.ToString("F2")); return; }
             if (v is Color c) { Line(indent + name + " = " + c.ToString()); return; }
 
             Type actual = v.GetType();
